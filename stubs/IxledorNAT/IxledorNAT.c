@@ -145,11 +145,11 @@ static Interface *findInterface ( const char *guid )
 	return NULL;
 }
 
-static Interface *addInterface ( const char *guid )
+static Interface *findOrAddInterface ( const char *guid )
 {
-	Interface *item;
-	if ( nat.interfaceCount == MAX_INTERFACES )
-		return NULL;
+	Interface *item = findInterface ( guid );
+	if ( item || !guid || nat.interfaceCount == MAX_INTERFACES )
+		return item;
 	item = &nat.interfaces[nat.interfaceCount++];
 	memset ( item, 0, sizeof *item );
 	strncpy ( item->stats.InterfaceGuid, guid, GUID_LEN - 1 );
@@ -171,10 +171,8 @@ static void parseNetInterface ( const char *line, NetInterface *netInt )
 static void parseInterface ( const char *line )
 {
 	char guid[64];
-	Interface *item = NULL;
-	if ( sscanf ( line, "%*s %63s", guid ) == 1 && !( item = findInterface ( guid ) ) )
-		item = addInterface ( guid );
-	if ( !item )
+	Interface *item;
+	if ( sscanf ( line, "%*s %63s", guid ) != 1 || !( item = findOrAddInterface ( guid ) ) )
 		return;
 	item->inFile = true;
 	sscanf ( line, "%*s %*s %lu %lu %lf %lf %ld %ld %ld %ld", &item->stats.BandwidthMax, &item->stats.BandwidthCurrent,
@@ -276,9 +274,7 @@ void DisableClientAggregation ( void ) { nat.clientAggregation = false; }
 
 bool SetDispatchInterfaceState ( const char *guid, int state )
 {
-	Interface *item = findInterface ( guid );
-	if ( !item && guid )
-		item = addInterface ( guid );
+	Interface *item = findOrAddInterface ( guid );
 	if ( !item )
 		return false;
 	item->stats.InterfaceMask = state;
