@@ -53,7 +53,7 @@ namespace Ixledor
 
                 Assembly thisExe = Assembly.GetExecutingAssembly();
                 Stream file = thisExe.GetManifestResourceStream("Ixledor." + BUILDPROPS_FILENAME);
-                StreamReader textReader = new StreamReader(file);
+                using StreamReader textReader = new StreamReader(file);
 
                 BuildPropsSingleton = (BuildProps)serializer.Deserialize(textReader);
                 if (BuildPropsSingleton == null) BuildPropsSingleton = new BuildProps();
