@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native NAT driver IxledorNAT.dll, a device driver that is not here.
- * It exports every entry point that 002_IxledorNAT declares, so the wrappers run on Linux:
+ * It exports every entry point that Ixledor.NAT declares, so the wrappers run on Linux:
  *   gcc -shared -fPIC -o IxledorNAT.dll.so IxledorNAT.c
  * and put the folder on LD_LIBRARY_PATH (or the file beside the program).
  *
